@@ -107,11 +107,11 @@ namespace AppEngine.Date {
                 if (Hour < 1) {
                     Hour = 12;
                     }
-                // Only hours above 12 switch to pm, so 720 (noon) gives "12:00am" and 780 gives
+                // Hours from 12 on switch to pm, so 720 (noon) gives "12:00pm" and 780 gives
                 // "01:00pm".
-                if (Hour > 12) {
+                if (totalMinutes >= 720) {
                     Periody = "pm";
-                    Hour -= 12;
+                    if (Hour > 12) Hour -= 12;
                     }
                 return Hour.ToString("00") + ":" + Minute.ToString("00") + Periody;
                 }
