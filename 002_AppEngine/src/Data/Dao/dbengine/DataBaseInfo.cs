@@ -181,9 +181,10 @@ namespace AppEngine.Data.Dao.dbengine
         {
             cache = null;
             // Minutes from configuration, with a default of 60; 60 gives 3,600,000 ms. The timer
-            // is never started, so its Elapsed handler does not run as shown.
+            // runs Check_tables_Elapsed on that period.
             System.Timers.Timer time_check = new System.Timers.Timer((1000*60) * AppEngine.Settings.ConfigurationManager.GetInt("DatabaseStructureChecks",60));
             time_check.Elapsed += Check_tables_Elapsed;
+            time_check.Start();
         }
         /// <summary>
         /// Resets the cache of table information, obtained from query last change date to table schema and stored into a dictionary.
