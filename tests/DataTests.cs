@@ -23,4 +23,55 @@ public class DataTests
         Assert.Equal(2, (int)SQLOperations.GetUniqueValue("SELECT COUNT(0) FROM Smoke"));
         Assert.Equal(new[] { 1, 2 }, SQLOperations.GetIntArray("SELECT [_ID] FROM Smoke ORDER BY [_ID]"));
     }
+
+    enum BulkFields { _ID, Code, Label }
+
+    [Fact]
+    public void TableInfoReadsStructureAndDeletesInBatches()
+    {
+        SQLOperations.ExeCommand("DROP TABLE IF EXISTS Bulk; CREATE TABLE Bulk([_ID] INT IDENTITY(1,1), [Code] INT, [Label] NVARCHAR(20));");
+        SQLOperations.ExeCommand("WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 6000) INSERT INTO Bulk([Code],[Label]) SELECT i % 2, 'x''y' FROM n;");
+        TableInfo info = new TableInfo("Bulk");
+        Assert.Equal(6000, info._Count);
+        Assert.Equal(new[] { "_ID", "Code", "Label" }, info._Fields);
+        Assert.Equal(new[] { typeof(int), typeof(int), typeof(string) }, info._FieldTypes);
+        Assert.Equal(new[] { "int", "int", "nvarchar" }, info._FieldDBTypes);
+        Assert.Equal(new[] { 0, 0, 20 }, info._FieldLength);
+        Assert.Equal(5999, info.DeleteRows(info.Query().AND(BulkFields.Label, QueryBuilder.Operators.Equal, "x'y").AND(BulkFields._ID, QueryBuilder.Operators.Greater, 1)));
+        Assert.Equal(1, info._Count);
+        Assert.Throws<DBException>(() => new TableInfo("NoSuchTable"));
+    }
+
+    [Fact]
+    public void EngineAndProcedures()
+    {
+        Assert.Contains("stand-in", EngineInfo.Version());
+        Assert.True(EngineInfo.SPID() > 0);
+        Assert.True(EngineInfo.MaxConnections() > 0);
+        Assert.True(EngineInfo.TextSize() > 0);
+        Assert.False(string.IsNullOrEmpty(EngineInfo.ServerName()));
+        Assert.False(string.IsNullOrEmpty(EngineInfo.ServiceName()));
+        Assert.Equal(new[] { "a", "b" }, AppEngine.DAOEngine.DBConnection.GetArray<string>("SELECT 'a' UNION ALL SELECT 'b'"));
+        using (var reader = SQLOperations.GetReader("SELECT 7 AS Seven"))
+        {
+            Assert.True(reader.Read());
+            Assert.Equal(7, reader.GetInt32(0));
+        }
+        Exception sp = Assert.ThrowsAny<Exception>(() => SQLOperations.SP_GetData("sp_missing", new { Id = 1 }));
+        Assert.Contains("Could not find stored procedure", sp.ToString());
+        Assert.ThrowsAny<Exception>(() => SQLOperations.SP_Execute("sp_missing", null));
+        Assert.ThrowsAny<Exception>(() => new StoreProcedureCall("sp_missing").AddParam("Id", 1).AddParam("Name", "n").GetData());
+    }
+
+    [Fact]
+    public void ConnectionFailuresAreReported()
+    {
+        string reachable = new DBConnectionException("x", null, "Data Source=127.0.0.1,14331;Connect Timeout=2").Test;
+        string unreachable = new DBConnectionException("x", null, "Data Source=127.0.0.1,1;Connect Timeout=2").Test;
+        Assert.StartsWith("Comunicación correcta", reachable);
+        Assert.StartsWith("Sin comunicación", unreachable);
+        Assert.StartsWith("INVALID: ", new DBConnectionException("x", null, "not a = connection;string").SC);
+        using (var wrong = new System.Data.SqlClient.SqlConnection("Data Source=127.0.0.1,14331;User ID=sa;Password=wrong;"))
+            Assert.Equal(18456, Assert.Throws<System.Data.SqlClient.SqlException>(() => wrong.Open()).Number);
+    }
 }

@@ -233,6 +233,11 @@ def translate(stmt, spid):
     m = re.match(r"(?is)^SELECT\s+TOP\s*\(?\s*(\d+)\s*\)?\s+(.*)$", sql)
     if m:
         sql = "SELECT " + m.group(2) + " LIMIT " + m.group(1)
+    m = re.match(r"(?is)^EXEC\s+sys\.sp_columns_managed\s+(\S+),\s*(\S+),\s*(\S+),\s*(\S+),.*$", sql)
+    if m:  # the column list SqlConnection.GetSchema asks for
+        sql = ("SELECT * FROM information_schema_columns WHERE (TABLE_NAME = %s OR %s IS NULL) AND (COLUMN_NAME = %s OR %s IS NULL) "
+               "ORDER BY TABLE_NAME, ORDINAL_POSITION" % (m.group(3), m.group(3), m.group(4), m.group(4)))
+        head = "SELECT"
     m = re.match(r"(?is)^DELETE\s+TOP\s*\(\s*(\d+)\s*\)\s+FROM\s+(\S+)(.*)$", sql)
     if m:
         sql = "DELETE FROM %s WHERE rowid IN (SELECT rowid FROM %s%s LIMIT %s)" % (m.group(2), m.group(2), m.group(3), m.group(1))
@@ -586,7 +591,8 @@ def log(msg):
 
 
 def ms_data_type(decl):
-    return re.sub(r"\(.*", "", (decl or "").strip()).strip().lower() or "sql_variant"
+    name = re.sub(r"\(.*", "", (decl or "").strip()).strip().lower() or "sql_variant"
+    return "int" if name == "integer" else name
 
 
 def ms_char_length(decl):
