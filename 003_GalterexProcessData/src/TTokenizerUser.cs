@@ -1,4 +1,4 @@
-using AppEngine.Data.QueryBuilder;
+using static AppEngine.Data.QueryBuilder;
 using Galterex.Process.Data.Dao;
 using System;
 using System.Security.Cryptography;

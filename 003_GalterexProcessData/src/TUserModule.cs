@@ -1,4 +1,4 @@
-using AppEngine.Data.QueryBuilder;
+using static AppEngine.Data.QueryBuilder;
 
 namespace Galterex.Process.Data
 {

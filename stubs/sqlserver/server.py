@@ -186,13 +186,16 @@ def split_segments(sql):
     return segs
 
 
+SET_OPTION = re.compile(r"(\bSET\s+(?:NO_BROWSETABLE|FMTONLY|NOCOUNT|ANSI_\w+|QUOTED_IDENTIFIER|ARITHABORT|TEXTSIZE|DATEFORMAT|LANGUAGE|TRANSACTION)\b)", re.I)
+
+
 def split_statements(sql):
     stmts, cur = [], []
     for kind, text in split_segments(sql):
         if kind != "code":
             cur.append((kind, text))
             continue
-        parts = text.split(";")
+        parts = SET_OPTION.sub(r";\1", text).split(";")
         for k, p in enumerate(parts):
             if k > 0:
                 stmts.append(cur)

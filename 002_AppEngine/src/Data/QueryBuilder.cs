@@ -6,6 +6,8 @@ using System.Globalization;
 using System.Linq;
 using AppEngine.Data.Dao.dbengine;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Galterex.Process.Data")]
+
 namespace AppEngine.Data
 {
     /// <summary>
@@ -122,8 +124,10 @@ namespace AppEngine.Data
             return "[" + Field.ToString() + "]";
         }
 
-        private static string Literal(object Value)
+        public static string Literal(object Value)
         {
+            if (Value == null || Value is DBNull)
+                return "NULL";
             if (Value is string || Value is char)
                 return "N'" + Value.ToString().Replace("'", "''") + "'";
             if (Value is bool)
