@@ -6,37 +6,15 @@ using Galterex.Process.Data.Dao;
 using Galterex.Process.Data;
 using AppEngine.Data;
 using AppEngine.Data.Dao.dbengine;
-using AppEngine.Data.Exceptions;
 
 using System.Text.RegularExpressions;
 using System.Data;
-using LibEngine.Debug;
-using EqCore.Helpers;
 
 namespace ConsultaFasecolda
 {
-    public class FasecoldaInfo
+    public partial class FasecoldaInfo
     {
-        // Variables auxiliares para funcionamiento de plantilla con múltiples modelos
-        private const String USADO  = "USADO";
-        private const String NUEVO  = "NUEVO";
-
-        // schedule de procesamiento
-        private TFasecoldaSchedule schedule;
-
-        // variables de control
-        private Boolean use_droptable;
-
-        // conexión a oracle
-        private String oracle_host;
-        private String oracle_ssid;
-        private Int32  oracle_port;
-        private String oracle_user;
-        private String oracle_pwd;
-        private String oracle_table;
-
         // estadísticas de operación
-        private List<Int64> times;
         public Int64 TotalMillisecondsElapsed
         {
             get

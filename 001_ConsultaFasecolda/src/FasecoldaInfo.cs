@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Text;
 
-using AppExec;
 using Galterex.Process.Data;
 using AppEngine.Lib;
 

@@ -80,9 +80,8 @@ namespace ConsultaFasecolda
                            WriteLog("Console", "Procesamiento finalizado", false);
                            return;
                         case "-pn":
-                           WriteLog("Console", "Iniciando procesamiento con ClearBefore activo", false);
-                           // This passes the same true flag as -pc.
-                           FasecoldaInfo fi2 = new FasecoldaInfo(args[++i], true);
+                           WriteLog("Console", "Iniciando procesamiento sin limpiar datos previos", false);
+                           FasecoldaInfo fi2 = new FasecoldaInfo(args[++i], false);
                            WriteLog("Console", "Procesamiento finalizado", false);
                            return;
                      }

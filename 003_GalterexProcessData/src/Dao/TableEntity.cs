@@ -60,7 +60,8 @@ namespace Galterex.Process.Data.Dao
         public override void SetValue(int Field, object Value)
         {
             Type type = Columns[Field].FieldType;
-            Columns[Field].SetValue(this, Value == null || Value is DBNull ? (type.IsValueType ? Activator.CreateInstance(type) : null) : Convert.ChangeType(Value, type));
+            // Un NULL de la base de datos se lee como el valor por defecto del tipo, y como "" en los textos
+            Columns[Field].SetValue(this, Value == null || Value is DBNull ? (type.IsValueType ? Activator.CreateInstance(type) : (object)"") : Convert.ChangeType(Value, type));
         }
 
         public override void GetByID(int ID)
