@@ -296,10 +296,9 @@ namespace ConsultaFasecolda
                             { "exception", ex.Message } });
                         }
 
-                        // This check runs after every attempt, including successful ones. With
-                        // getdata_retries left at its default of 0, the first pass has retries 0
-                        // >= 0, so the method returns before the first response is processed.
-                        if (retries >= this.getdata_retries)
+                        // This check runs after every attempt, including successful ones: it ends
+                        // the run once the same URL was retried more than getdata_retries times.
+                        if (retries > this.getdata_retries)
                         {
                             MainController.WriteLog("FasecoldaInfo::ProcessData",
                             "[" + this.schedule._ID.ToString() + "] Número de reintentos superado", true,

@@ -32,6 +32,8 @@ namespace ConsultaFasecolda
       {
          KeepRunning = false;
          PauseExecution = false;
+         CanPauseAndContinue = true;
+         CanShutdown = true;
          DebugMode = false;
          ConsoleMode = false;
          control_execution = new ManualResetEvent(false);
