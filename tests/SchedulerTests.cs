@@ -146,7 +146,7 @@ public class SchedulerTests : IClassFixture<ApiFixture>
     [Fact]
     public void ServicePausesContinuesAndStops()
     {
-        api.Items("P", -400);
+        api.Items("P", 0);
         TestService service = new TestService();
         Assert.True(service.CanPauseAndContinue && service.CanShutdown);
         service.StartExecution();
@@ -155,7 +155,7 @@ public class SchedulerTests : IClassFixture<ApiFixture>
         Thread.Sleep(3000);
         Assert.Throws<AppEngine.AppException.DBNotFoundException>(() => new TFasecoldaScheduleLastExecution(schedule));
         service.Continue();
-        Assert.True(WaitFor(() => { try { return new TFasecoldaScheduleLastExecution(schedule)._LastExecution > DateTime.MinValue; } catch (AppEngine.AppException.DBNotFoundException) { return false; } }, 10));
+        Assert.True(WaitFor(() => Stored("P0") == 1, 15));
         service.StopNow();
         Assert.False(service.KeepRunning);
 

@@ -123,11 +123,12 @@ namespace ConsultaFasecolda
             // Pausa de ejecución controlada pero manteniendo conexiones, variables y objetos
             if(!PauseExecution)
             {
-               // Waits 1 s as a service or 10 s in console mode, then re-opens the gate. In
-               // console mode the coarser tick means a schedule's exact minute can be missed.
+               // Waits 1 s as a service or 10 s in console mode, then re-opens the gate unless a
+               // pause came in meanwhile. In console mode the coarser tick means a schedule's
+               // exact minute can be missed.
                control_execution.Reset();
                control_execution.WaitOne(MainController.IsConsole ? 10000 : 1000);             // In milliseconds
-               control_execution.Set();
+               if (!PauseExecution) control_execution.Set();
             }
             if (PauseExecution) ReleaseResources();
             // Pausa detenida por evento de servicio de windows
