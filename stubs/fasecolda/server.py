@@ -78,7 +78,8 @@ class Handler(BaseHTTPRequestHandler):
 
 
 def log(msg):
-    print(msg, file=sys.stderr, flush=True)
+    if ARGS.verbose:
+        print(msg, file=sys.stderr, flush=True)
 
 
 def main():
@@ -91,6 +92,7 @@ def main():
     p.add_argument("--query-path", default="/api/guia/cambios")
     p.add_argument("--date-format", default="MM/dd/yyyy")
     p.add_argument("--expires-in", type=int, default=3600)
+    p.add_argument("--verbose", action="store_true")
     ARGS = p.parse_args()
     srv = ThreadingHTTPServer(("127.0.0.1", ARGS.port), Handler)
     print("Fasecolda API stand-in listening on 127.0.0.1:%d" % ARGS.port, flush=True)
