@@ -18,7 +18,8 @@ namespace Galterex.Process.Data.Dao
     public abstract class TableEntity<TSelf> : TableBase where TSelf : TableEntity<TSelf>
     {
         private static readonly string Name = typeof(TSelf).Name.Substring("Table".Length);
-        private static readonly FieldInfo[] Columns = Enum.GetNames(typeof(TSelf).GetNestedType("Fields")).Select(f => typeof(TSelf).GetField(f)).ToArray();
+        private static readonly Type FieldsType = typeof(TSelf).GetNestedType("Fields");
+        private static readonly FieldInfo[] Columns = Enum.GetNames(FieldsType).Select(f => typeof(TSelf).GetField(f)).ToArray();
         private static TableInfo table_information;
 
         /// <summary>
@@ -66,7 +67,7 @@ namespace Galterex.Process.Data.Dao
 
         public override void GetByID(int ID)
         {
-            using (DataTable dt = TableInformation.Query().AND(TableFieldsKey, QueryBuilder.Operators.Equal, ID).GetDataTable())
+            using (DataTable dt = TableInformation.Query().AND((Enum)Enum.ToObject(FieldsType, 0), QueryBuilder.Operators.Equal, ID).GetDataTable())
             {
                 if (dt.Rows.Count == 0) throw new DBNotFoundException("No existe el registro " + ID, Name);
                 Load(dt.Rows[0]);
@@ -81,9 +82,8 @@ namespace Galterex.Process.Data.Dao
         public override void SaveNew()
         {
             bool identity = Key <= 0;
-            int[] fields = Enumerable.Range(identity ? 1 : 0, Columns.Length - (identity ? 1 : 0)).ToArray();
-            SqlCommand command = Command(fields, string.Format("INSERT INTO [{0}]({1}) VALUES({2});", Name,
-                string.Join(",", fields.Select(i => "[" + Columns[i].Name + "]")), string.Join(",", fields.Select(i => "@p" + i))));
+            SqlCommand command = new SqlCommand();
+            command.CommandText = InsertSql(i => Parameter(command, i));
             if (identity)
             {
                 command.CommandText += " SELECT CAST(SCOPE_IDENTITY() AS INT);";
@@ -96,23 +96,20 @@ namespace Galterex.Process.Data.Dao
 
         public override void DeleteThis()
         {
-            SQLOperations.ExeProcedure(Command(new[] { 0 }, string.Format("DELETE FROM [{0}] WHERE [{1}] = @p0;", Name, Columns[0].Name)));
+            SqlCommand command = new SqlCommand();
+            command.CommandText = string.Format("DELETE FROM [{0}] WHERE [{1}] = {2};", Name, Columns[0].Name, Parameter(command, 0));
+            SQLOperations.ExeProcedure(command);
             stored = false;
         }
 
         protected override string SaveNew_Query(bool OmitDeclareStatements)
         {
-            int first = Key <= 0 ? 1 : 0;
-            IEnumerable<int> fields = Enumerable.Range(first, Columns.Length - first);
-            return string.Format("INSERT INTO [{0}]({1}) VALUES({2});", Name,
-                string.Join(",", fields.Select(i => "[" + Columns[i].Name + "]")), string.Join(",", fields.Select(i => QueryBuilder.Literal(Columns[i].GetValue(this)))));
+            return InsertSql(Literal);
         }
 
         protected override string Update_Query()
         {
-            return string.Format("UPDATE [{0}] SET {1} WHERE [{2}] = {3};", Name,
-                string.Join(",", Enumerable.Range(1, Columns.Length - 1).Select(i => "[" + Columns[i].Name + "] = " + QueryBuilder.Literal(Columns[i].GetValue(this)))),
-                Columns[0].Name, Key);
+            return UpdateSql(Literal);
         }
 
         protected static T[] _GetArray<T>(QueryBuilder Query) where T : TSelf, new()
@@ -128,11 +125,6 @@ namespace Galterex.Process.Data.Dao
             return e;
         }
 
-        private static Enum TableFieldsKey
-        {
-            get { return (Enum)Enum.ToObject(typeof(TSelf).GetNestedType("Fields"), 0); }
-        }
-
         private void Load(DataRow row)
         {
             for (int i = 0; i < Columns.Length; i++) SetValue(i, row[Columns[i].Name]);
@@ -141,16 +133,37 @@ namespace Galterex.Process.Data.Dao
 
         private void Update()
         {
-            int[] fields = Enumerable.Range(0, Columns.Length).ToArray();
-            SQLOperations.ExeProcedure(Command(fields, string.Format("UPDATE [{0}] SET {1} WHERE [{2}] = @p0;", Name,
-                string.Join(",", fields.Skip(1).Select(i => "[" + Columns[i].Name + "] = @p" + i)), Columns[0].Name)));
+            SqlCommand command = new SqlCommand();
+            command.CommandText = UpdateSql(i => Parameter(command, i));
+            SQLOperations.ExeProcedure(command);
         }
 
-        private SqlCommand Command(int[] fields, string sql)
+        /// <summary>
+        /// INSERT de este registro (sin _ID cuando lo numera la base de datos); value escribe el valor del campo i
+        /// </summary>
+        private string InsertSql(Func<int, string> value)
         {
-            SqlCommand command = new SqlCommand(sql);
-            foreach (int i in fields) command.Parameters.AddWithValue("@p" + i, Columns[i].GetValue(this) ?? DBNull.Value);
-            return command;
+            int first = Key <= 0 ? 1 : 0;
+            IEnumerable<int> fields = Enumerable.Range(first, Columns.Length - first);
+            return string.Format("INSERT INTO [{0}]({1}) VALUES({2});", Name,
+                string.Join(",", fields.Select(i => "[" + Columns[i].Name + "]")), string.Join(",", fields.Select(value)));
+        }
+
+        private string UpdateSql(Func<int, string> value)
+        {
+            return string.Format("UPDATE [{0}] SET {1} WHERE [{2}] = {3};", Name,
+                string.Join(",", Enumerable.Range(1, Columns.Length - 1).Select(i => "[" + Columns[i].Name + "] = " + value(i))), Columns[0].Name, value(0));
+        }
+
+        private string Literal(int i)
+        {
+            return QueryBuilder.Literal(Columns[i].GetValue(this));
+        }
+
+        private string Parameter(SqlCommand command, int i)
+        {
+            command.Parameters.AddWithValue("@p" + i, Columns[i].GetValue(this) ?? DBNull.Value);
+            return "@p" + i;
         }
     }
 }
