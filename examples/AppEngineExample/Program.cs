@@ -19,6 +19,10 @@ class Program
         Console.WriteLine("Filas: " + notes._Count + ", campos: " + string.Join(", ", notes._Fields));
         DataTable found = notes.Query().AND(NoteFields.Text, QueryBuilder.Operators.Like, "%Cruz%").GetDataTable();
         Console.WriteLine("Encontrada: " + found.Rows[0]["Text"]);
+        SQLOperations.ExeCommand("DROP PROCEDURE IF EXISTS ExampleNoteFind");
+        SQLOperations.ExeCommand("CREATE PROCEDURE ExampleNoteFind @Text NVARCHAR(100) AS SELECT [_ID], [Text] FROM ExampleNote WHERE [Text] LIKE @Text");
+        foreach (DataRow r in new StoreProcedureCall("ExampleNoteFind").AddParam("Text", "%calle%").GetData().Rows)
+            Console.WriteLine("Procedimiento (%calle%): " + r["_ID"] + " " + r["Text"]);
         Console.WriteLine("Dirección: " + Text.FixHomeAddress("Carrera 7 No. 12 apartamento 3"));
         Console.WriteLine("MD5(abc): " + Crypto.GetMD5("abc"));
         Console.WriteLine("Mediodía: " + AppEngine.Date.Tools.GetHourFormmatted(720, true));

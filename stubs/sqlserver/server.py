@@ -1,8 +1,12 @@
 #!/usr/bin/env python3
 """SQL Server stand-in (not SQL Server): a small TDS 7.x server on 127.0.0.1 that stores its data in
 SQLite and translates the T-SQL this project sends. It serves PRELOGIN (no encryption), LOGIN7
-(checked against --user/--password), SQL batches and RPC sp_executesql; any other procedure gets
-error 2812. At start it runs the schema files it is given (a table that already exists is kept).
+(checked against --user/--password), SQL batches and RPC sp_executesql. A batch that starts with
+CREATE PROC[EDURE] [dbo.]name @a INT, @b VARCHAR(50), ... AS <body> stores the procedure in the SQLite
+database (DROP PROCEDURE [IF EXISTS] name removes it); an RPC by that name binds its parameters by
+name and runs the body as a batch: statements the translation handles, no control flow. Any other
+procedure gets error 2812. At start it runs the schema files it is given (a table that already exists
+is kept).
 
     python3 server.py --port 14330 --db data.sqlite --user sa --password secret [--schema file.sql ...]
 """
@@ -298,6 +302,15 @@ def run_statements(sql, params, spid, in_proc):
         last = k == len(stmts) - 1
         more = 0 if (last and not in_proc) else 0x01
         try:
+            ddl = PROC_DDL.match("".join(t for _, t in stmt))
+            if ddl:  # CREATE PROCEDURE takes the rest of the batch as its body
+                create = ddl.group(1).upper() == "CREATE"
+                with LOCK:
+                    procedure_ddl(";".join("".join(t for _, t in s) for s in (stmts[k:] if create else [stmt])))
+                out += done(done_tok, 0x01 if in_proc else 0 if create else more, 0, 0)
+                if create:
+                    break
+                continue
             text, head = translate(stmt, spid)
             if head in ("SET", "USE", "PRINT") or re.match(r"(?i)^(BEGIN|COMMIT|ROLLBACK)\s+TRAN", text):
                 out += done(done_tok, more, 0, 0)
@@ -332,6 +345,44 @@ def run_statements(sql, params, spid, in_proc):
             out += done(done_tok, 0x02 | (0x01 if in_proc else 0), 0, 0)
             break
     return bytes(out)
+
+
+PROC_DDL = re.compile(r"(?is)^\s*(CREATE|DROP)\s+PROC(?:EDURE)?\b")
+PROC_NAME = r"(?:\[?dbo\]?\.)?\[?(\w+)\]?"
+
+
+def procedure_ddl(sql):
+    m = re.match(r"(?is)^\s*DROP\s+PROC(?:EDURE)?\s+(IF\s+EXISTS\s+)?" + PROC_NAME + r"\s*$", sql)
+    if m:
+        if not DB.execute("DELETE FROM __procedures WHERE name = ?", (m.group(2),)).rowcount and not m.group(1):
+            raise SqlError(3701, "Cannot drop the procedure '%s', because it does not exist or you do not have permission." % m.group(2), 11)
+        return
+    m = re.match(r"(?is)^\s*CREATE\s+PROC(?:EDURE)?\s+" + PROC_NAME + r"\s*\(?(.*?)\)?\s*\bAS\b(.*)$", sql)
+    if not m:
+        raise SqlError(102, "Incorrect syntax near 'PROCEDURE'.", 15)
+    if DB.execute("SELECT 1 FROM __procedures WHERE name = ?", (m.group(1),)).fetchone():
+        raise SqlError(2714, "There is already an object named '%s' in the database." % m.group(1))
+    params = re.findall(r"@(\w+)", m.group(2))
+    DB.execute("INSERT INTO __procedures(name, params, body) VALUES(?, ?, ?)", (m.group(1), ",".join(params), m.group(3)))
+
+
+def call_procedure(proc, params, spid):
+    """Runs a stored procedure's body with the RPC's parameters bound by name."""
+    with LOCK:
+        found = DB.execute("SELECT name, params, body FROM __procedures WHERE name = ?", (proc,)).fetchone()
+    if not found:
+        return error_token(2812, "Could not find stored procedure '%s'." % proc, 16, proc) + done(0xFE, 0x02, 0, 0)
+    declared = dict((p.lower(), p) for p in found[1].split(",") if p)
+    given = dict((k.lstrip("@").lower(), v) for k, v in params)
+    for name, _ in params:
+        if name.lstrip("@").lower() not in declared:
+            return error_token(8145, "@%s is not a parameter for procedure %s." % (name.lstrip("@"), found[0]), 16, proc) + done(0xFE, 0x02, 0, 0)
+    for name, p in declared.items():
+        if name not in given:
+            return error_token(201, "Procedure or function '%s' expects parameter '@%s', which was not supplied." % (found[0], p), 16, proc) + done(0xFE, 0x02, 0, 0)
+    values = dict((p, given[name]) for name, p in declared.items())
+    log("rpc %s %r" % (found[0], values))
+    return run_statements(found[2], values, spid, True) + b"\x79" + struct.pack("<i", 0) + done(0xFE, 0, 0, 0)
 
 
 def touch_tables(text, head):
@@ -477,7 +528,7 @@ def handle_rpc(data, spid):
     while r.p < len(r.d) and r.d[r.p] not in (0x80, 0xFF, 0xFE):
         params.append(read_param(r))
     if proc.lower().split(".")[-1].strip("[]") != "sp_executesql":
-        return error_token(2812, "Could not find stored procedure '%s'." % proc, 16, proc) + done(0xFE, 0x02, 0, 0)
+        return call_procedure(proc.split(".")[-1].strip("[]"), params, spid)
     stmt = params[0][1] if params else ""
     values = dict((k, v) for k, v in params[2:])
     log("rpc %s %r" % (stmt, values))
@@ -613,6 +664,7 @@ def open_database():
     db.create_function("ms_char_length", 1, ms_char_length)
     db.executescript("""
         CREATE TABLE IF NOT EXISTS __tables_meta(name TEXT PRIMARY KEY, create_date DATETIME, modify_date DATETIME);
+        CREATE TABLE IF NOT EXISTS __procedures(name TEXT PRIMARY KEY COLLATE NOCASE, params TEXT, body TEXT);
         DROP VIEW IF EXISTS sys_tables;
         CREATE VIEW sys_tables AS SELECT m.name AS name, m.create_date AS create_date, m.modify_date AS modify_date
             FROM __tables_meta m JOIN sqlite_master s ON s.name = m.name AND s.type = 'table';
