@@ -43,7 +43,7 @@ public class DataTests
     }
 
     [Fact]
-    public void EngineAndProcedures()
+    public void EngineInfoAndReaders()
     {
         Assert.Contains("stand-in", EngineInfo.Version());
         Assert.True(EngineInfo.SPID() > 0);
@@ -57,10 +57,34 @@ public class DataTests
             Assert.True(reader.Read());
             Assert.Equal(7, reader.GetInt32(0));
         }
-        Exception sp = Assert.ThrowsAny<Exception>(() => SQLOperations.SP_GetData("sp_missing", new { Id = 1 }));
-        Assert.Contains("Could not find stored procedure", sp.ToString());
-        Assert.ThrowsAny<Exception>(() => SQLOperations.SP_Execute("sp_missing", null));
-        Assert.ThrowsAny<Exception>(() => new StoreProcedureCall("sp_missing").AddParam("Id", 1).AddParam("Name", "n").GetData());
+    }
+
+    [Fact]
+    public void StoredProceduresRun()
+    {
+        SQLOperations.ExeCommand("DROP TABLE IF EXISTS ProcNote; CREATE TABLE ProcNote([_ID] INT IDENTITY(1,1), [Code] INT, [Label] NVARCHAR(20), [Amount] DECIMAL(10,2), [When] DATETIME);");
+        SQLOperations.ExeCommand("INSERT INTO ProcNote([Code],[Label]) VALUES(1, 'a'), (2, 'b'), (1, 'c');");
+        foreach (string name in new[] { "ProcNoteByCode", "ProcNoteSet", "ProcNoteCount" })
+            SQLOperations.ExeCommand("DROP PROCEDURE IF EXISTS " + name);
+        SQLOperations.ExeCommand("CREATE PROCEDURE dbo.ProcNoteByCode @Code INT AS SELECT [_ID], [Label] FROM ProcNote WHERE [Code] = @Code ORDER BY [_ID]");
+        SQLOperations.ExeCommand("CREATE PROCEDURE ProcNoteSet @Id INT, @Label VARCHAR(20), @Amount DECIMAL(10,2), @When DATETIME AS UPDATE ProcNote SET [Label] = @Label, [Amount] = @Amount, [When] = @When WHERE [_ID] = @Id");
+        SQLOperations.ExeCommand("CREATE PROCEDURE ProcNoteCount @Code INT AS SELECT COUNT(0) FROM ProcNote WHERE [Code] = @Code");
+
+        DataTable byCode = new StoreProcedureCall("ProcNoteByCode").AddParam("Code", 1).GetData();
+        Assert.Equal(new[] { "a", "c" }, byCode.Rows.Cast<DataRow>().Select(r => (string)r["Label"]));
+        Assert.Equal(new[] { 1, 3 }, new StoreProcedureCall("ProcNoteByCode").AddParam("@Code", 1).GetColumnAsIntArray(0));
+
+        new StoreProcedureCall("ProcNoteSet").AddParam("Id", 2).AddParam("Label", "nuevo").AddParam("Amount", 12.5m).AddParam("When", new DateTime(2024, 5, 6, 7, 8, 9)).Execute();
+        SQLOperations.SP_Execute("ProcNoteSet", new { Id = 3, Label = "otro", Amount = 1m, When = new DateTime(2025, 1, 1) });
+        DataTable changed = SQLOperations.GetData("SELECT [Label], [Amount], [When] FROM ProcNote WHERE [_ID] IN (2, 3) ORDER BY [_ID]");
+        Assert.Equal("nuevo", changed.Rows[0]["Label"]);
+        Assert.Equal(12.5, Convert.ToDouble(changed.Rows[0]["Amount"]));
+        Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9), changed.Rows[0]["When"]);
+        Assert.Equal("otro", changed.Rows[1]["Label"]);
+
+        Assert.Equal(2, new StoreProcedureCall("ProcNoteCount").AddParam("Code", 1).GetUniqueInt());
+        Exception missing = Assert.ThrowsAny<Exception>(() => SQLOperations.SP_GetData("sp_missing", new { Id = 1 }));
+        Assert.Contains("Could not find stored procedure", missing.ToString());
     }
 
     [Fact]
