@@ -366,23 +366,21 @@ def procedure_ddl(sql):
     DB.execute("INSERT INTO __procedures(name, params, body) VALUES(?, ?, ?)", (m.group(1), ",".join(params), m.group(3)))
 
 
-def call_procedure(proc, params, spid):
-    """Runs a stored procedure's body with the RPC's parameters bound by name."""
+def procedure_call(proc, params):
+    """A stored procedure's body, and the RPC's parameters bound by name to the ones it declares."""
     with LOCK:
         found = DB.execute("SELECT name, params, body FROM __procedures WHERE name = ?", (proc,)).fetchone()
     if not found:
-        return error_token(2812, "Could not find stored procedure '%s'." % proc, 16, proc) + done(0xFE, 0x02, 0, 0)
+        raise SqlError(2812, "Could not find stored procedure '%s'." % proc)
     declared = dict((p.lower(), p) for p in found[1].split(",") if p)
     given = dict((k.lstrip("@").lower(), v) for k, v in params)
     for name, _ in params:
         if name.lstrip("@").lower() not in declared:
-            return error_token(8145, "@%s is not a parameter for procedure %s." % (name.lstrip("@"), found[0]), 16, proc) + done(0xFE, 0x02, 0, 0)
+            raise SqlError(8145, "@%s is not a parameter for procedure %s." % (name.lstrip("@"), found[0]))
     for name, p in declared.items():
         if name not in given:
-            return error_token(201, "Procedure or function '%s' expects parameter '@%s', which was not supplied." % (found[0], p), 16, proc) + done(0xFE, 0x02, 0, 0)
-    values = dict((p, given[name]) for name, p in declared.items())
-    log("rpc %s %r" % (found[0], values))
-    return run_statements(found[2], values, spid, True) + b"\x79" + struct.pack("<i", 0) + done(0xFE, 0, 0, 0)
+            raise SqlError(201, "Procedure or function '%s' expects parameter '@%s', which was not supplied." % (found[0], p))
+    return found[2], dict((p, given[name]) for name, p in declared.items())
 
 
 def touch_tables(text, head):
@@ -527,10 +525,14 @@ def handle_rpc(data, spid):
     params = []
     while r.p < len(r.d) and r.d[r.p] not in (0x80, 0xFF, 0xFE):
         params.append(read_param(r))
-    if proc.lower().split(".")[-1].strip("[]") != "sp_executesql":
-        return call_procedure(proc.split(".")[-1].strip("[]"), params, spid)
-    stmt = params[0][1] if params else ""
-    values = dict((k, v) for k, v in params[2:])
+    name = proc.split(".")[-1].strip("[]")
+    try:
+        if name.lower() == "sp_executesql":
+            stmt, values = params[0][1] if params else "", dict((k, v) for k, v in params[2:])
+        else:
+            stmt, values = procedure_call(name, params)
+    except SqlError as e:
+        return error_token(e.number, str(e), e.klass, proc) + done(0xFE, 0x02, 0, 0)
     log("rpc %s %r" % (stmt, values))
     return run_statements(stmt, values, spid, True) + b"\x79" + struct.pack("<i", 0) + done(0xFE, 0, 0, 0)
 
