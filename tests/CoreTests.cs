@@ -17,6 +17,7 @@ public class CoreTests
         Assert.Equal(new DateTime(2020, 3, 15, 13, 45, 0), "2020-03-15 13:45:00".ToDateTime());
         Assert.Equal(new[] { 1, 0, 3 }, "1,x,3".ToIntArray(','));
         Assert.Equal("CL 5 # 3 APTO 2", Text.FixHomeAddress("Calle 5 No. 3 apartamento 2"));
+        Assert.Equal("Nuñez Ñandu", "Núñez Ñandú".RemoveTildes());
         Assert.Equal(" hola mundo ", Text.RemoveHTMLTags("<b>hola</b>&nbsp;mundo<br>"));
         Assert.Equal("1024Bytes", Text.GetFileSize(1024));
         Assert.Equal((1.5).ToString() + "KB", Text.GetFileSize(1536));
@@ -57,6 +58,26 @@ public class CoreTests
         Assert.Equal("def", Config.GetString("Missing", "def"));
         Assert.Equal(new[] { 1, 9, 7 }, Config.GetIntArray("TestArray"));
         Assert.Null(Config.GetIntArray("IsDebug"));
+        // The application's own connection string, not machine.config's
+        Assert.Contains("127.0.0.1,14331", Config.GetStringConnection());
+        Assert.Equal("", Config.GetStringConnection(1));
+    }
+
+    [Fact]
+    public void ConfigurationLogHoldsNoValues()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "coretest_" + Guid.NewGuid() + ".log");
+        string previous = Log.LogPath;
+        Log.LogPath = path;
+        try
+        {
+            typeof(Config).TypeInitializer.Invoke(null, null);
+            for (int i = 0; i < 50 && !File.Exists(path); i++) System.Threading.Thread.Sleep(100);
+            string text = File.ReadAllText(path);
+            Assert.Contains("Variable: CryptoKey", text);
+            Assert.DoesNotContain("964e1feaba8b", text);
+        }
+        finally { Log.LogPath = previous; File.Delete(path); }
     }
 
     class Cached { public int Id; }

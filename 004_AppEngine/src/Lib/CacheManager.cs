@@ -60,8 +60,12 @@ namespace AppEngine.Lib {
                 throw new Exception("Instancer class required");
                 }
 
-            Cache<T> c = new Cache<T>(constructor);
-            cache_list[hash_code] = c;
+            // One cache a type: a caller that raced here finds the one already stored.
+            lock (cache_list) {
+                if (cache_list.ContainsKey(hash_code)) return;
+                Cache<T> c = new Cache<T>(constructor);
+                cache_list[hash_code] = c;
+                }
             }
 
         /// <summary>
@@ -72,9 +76,8 @@ namespace AppEngine.Lib {
         /// <returns></returns>
         public static T Get<T>(int ID) {
             int tcode = typeof(T).GetHashCode();
-            // GetOrAdd may run the factory more than once under contention; each run replaces
-            // cache_list[key] with a fresh Cache and starts another cleaner thread, and the losing
-            // instance's thread keeps running.
+            // GetOrAdd may run the factory more than once under contention; CreateCache stores
+            // only the first Cache, and every run returns that one.
             var ca = (Cache<T>) cache_list.GetOrAdd(tcode, key => {
                 CreateCache<T>(key);
                 return cache_list[key];
@@ -291,14 +294,14 @@ namespace AppEngine.Lib {
                     // Keys is a snapshot, so ids added during the pass are checked on the next
                     // one.
                     foreach (int id in last_use.Keys) {
-                        // An id cleared by another thread after the snapshot makes this indexer
-                        // throw KeyNotFoundException, which ends the cleaner thread.
-                        if (last_use[id] < oldest)
+                        // An id cleared by another thread after the snapshot is skipped.
+                        if (!last_use.TryGetValue(id, out DateTime used)) continue;
+                        if (used < oldest)
                             toClear.Add(id);
                         else {
                             if (is_debug) {
-                                Log.GetLog("CacheManager", $"Último uso {cache_name}[{id}] {last_use[id]:yyyyMMdd HH:mm:ss} > {oldest:yyyyMMdd HH:mm:ss}", Log.RegisterEventType.Information).WriteLog();
-                                Debug.WriteLine($"[CacheManager] Último uso {cache_name}[{id}] {last_use[id]:yyyyMMdd HH:mm:ss} > {oldest:yyyyMMdd HH:mm:ss}");
+                                Log.GetLog("CacheManager", $"Último uso {cache_name}[{id}] {used:yyyyMMdd HH:mm:ss} > {oldest:yyyyMMdd HH:mm:ss}", Log.RegisterEventType.Information).WriteLog();
+                                Debug.WriteLine($"[CacheManager] Último uso {cache_name}[{id}] {used:yyyyMMdd HH:mm:ss} > {oldest:yyyyMMdd HH:mm:ss}");
                                 }
                             }
                         }

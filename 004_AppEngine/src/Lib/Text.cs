@@ -118,16 +118,15 @@ namespace AppEngine.Lib
         public static string RemoveTildes(this string expression)
         {
             // FormD splits an accented letter into its base letter and combining marks, and the
-            // marks are then dropped. Ñ also splits under FormD, so its mark is dropped like the
-            // others.
+            // marks are then dropped. Ñ also splits under FormD, into N and a combining tilde: that
+            // tilde is kept after n or N so that FormC puts ñ and Ñ back together.
             string s = expression.Normalize(System.Text.NormalizationForm.FormD);
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             for (int k = 0; k < s.Length; k++)
             {
                 char c = s[k];
-                // 241 and 209 are ñ and Ñ. After FormD they are never present as single
-                // characters, so this branch only catches text that was not split.
-                if (c == 241 || c == 209) //ñ y Ñ
+                // 241 and 209 are ñ and Ñ; after FormD they come as n or N and the tilde 0x303.
+                if (c == 241 || c == 209 || (c == 0x303 && k > 0 && (s[k - 1] == 'n' || s[k - 1] == 'N'))) //ñ y Ñ
                 {
                     sb.Append(c);
                 }

@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Linq;
 using System.Web.Configuration;
 
 using AppEngine.Lib;
@@ -14,11 +15,11 @@ namespace AppEngine.Settings {
         /// Iterniza todas las configuraciónes de la aplicación
         /// </summary>
         static ConfigurationManager() {
-            // Runs once when the class is first used and logs every appSettings key with its
-            // value.
+            // Runs once when the class is first used and logs every appSettings key, without its
+            // value: values may hold passwords and keys.
             var L = Log.GetLog("ConfigurationManager", "Variables de configuración para el entorno de ejecución", Log.RegisterEventType.Information);
             foreach (var k in System.Configuration.ConfigurationManager.AppSettings.AllKeys) {
-                L.AddInfo(k, System.Configuration.ConfigurationManager.AppSettings[k]);
+                L.AddInfo("Variable", k);
                 }
             L.WriteLog();
             }
@@ -219,10 +220,11 @@ namespace AppEngine.Settings {
         /// <param name="index">Indice de la cadena de conexión</param>
         /// <returns></returns>
         public static string GetStringConnection(int index = 0) {
-            // Index 0 is the first connection string in the merged list, which may come from
-            // machine-level configuration rather than this application.
-            if (HasConnectionStrings())
-                return System.Configuration.ConfigurationManager.ConnectionStrings[index].ConnectionString;
+            // Only the application's own connection strings count: those inherited from
+            // machine-level configuration are not present in its file. An index beyond them gives "".
+            var own = System.Configuration.ConfigurationManager.ConnectionStrings.Cast<ConnectionStringSettings>().Where(c => c.ElementInformation.IsPresent).ToList();
+            if (index < own.Count)
+                return own[index].ConnectionString;
             else
                 return string.Empty;
             }
@@ -231,16 +233,17 @@ namespace AppEngine.Settings {
             // Writes the site's web.config; saving it usually restarts the ASP.NET application.
             Configuration config = WebConfigurationManager.OpenWebConfiguration("~");
 
-            // The key must already exist in the file; an unknown name makes the indexer return
-            // null and the assignment throws.
-            config.AppSettings.Settings[name].Value = value;
+            // A key not yet in the file is added.
+            if (config.AppSettings.Settings[name] == null) config.AppSettings.Settings.Add(name, value);
+            else config.AppSettings.Settings[name].Value = value;
             config.Save();
             }
 
         public static void SetAppConfiguration(string name, string value) {
             Configuration config = System.Configuration.ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
 
-            config.AppSettings.Settings[name].Value = value;
+            if (config.AppSettings.Settings[name] == null) config.AppSettings.Settings.Add(name, value);
+            else config.AppSettings.Settings[name].Value = value;
             config.Save();
             }
 
