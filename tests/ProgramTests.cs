@@ -46,6 +46,7 @@ public class ProgramTests
     public void HelpAndOracleQuery()
     {
         Assert.Contains("-pn  Procesar cargue existente sin limpiar datos previos", RunMain("-?"));
+        Assert.Contains("-pn  Procesar cargue existente sin limpiar datos previos", RunMain("/?"));
         Oracle("DROP TABLE IF EXISTS T_PROBE");
         Oracle("CREATE TABLE T_PROBE(A VARCHAR2(5))");
         Oracle("INSERT INTO T_PROBE VALUES('uno')");
@@ -58,7 +59,7 @@ public class ProgramTests
     [Fact]
     public void StoredLoadsArePushedToOracle()
     {
-        int year = DateTime.UtcNow.Year;
+        int year = Configurations.getLocalDate(DateTime.UtcNow).Year;
         string first = StoreGuides(0, 25, false, (year, "USADO", 100));
         RunMain("-pc", first);
         Assert.Equal(25, Convert.ToInt32(Oracle("SELECT COUNT(*) FROM FASECOLDA_GUIA WHERE f_parcial = 'NO'").Rows[0][0]));
@@ -88,7 +89,7 @@ public class ProgramTests
     [Fact]
     public void YearColumnsFollowUsadoNuevoAndUm()
     {
-        int y = DateTime.UtcNow.Year;
+        int y = Configurations.getLocalDate(DateTime.UtcNow).Year;
         var models = new[] { (y - 2, "NUEVO", 1d), (y - 1, "USADO", 2d), (y, "NUEVO", 3d), (y, "USADO", 4d), (y + 1, "NUEVO", 5d), (y + 1, "USADO", 6d) };
         string plain = StoreGuides(100, 1, false, models);
         string um = StoreGuides(200, 1, true, models.Take(5).ToArray());

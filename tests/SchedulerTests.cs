@@ -5,7 +5,9 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using AppEngine.Data.Dao.dbengine;
 using ConsultaFasecolda;
 using Galterex.Process.Data;
@@ -159,6 +161,16 @@ public class SchedulerTests : IClassFixture<ApiFixture>
         service.StopNow();
         Assert.False(service.KeepRunning);
 
+        // A stop that comes while paused wakes the worker, which then ends
+        TestService paused = new TestService();
+        typeof(Service).GetProperty("KeepRunning").SetValue(paused, true);
+        Thread worker = new Thread(() => typeof(Service).GetMethod("Execute", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(paused, null)) { IsBackground = true };
+        worker.Start();
+        paused.Pause();
+        Thread.Sleep(2000);
+        paused.StopNow();
+        Assert.True(worker.Join(15000));
+
         var installers = new SrvInstaller().Installers.OfType<System.ServiceProcess.ServiceInstaller>().Single();
         Assert.Equal("FasecoldaGuiaValores", installers.ServiceName);
         Assert.Equal(System.ServiceProcess.ServiceStartMode.Automatic, installers.StartType);
@@ -222,5 +234,36 @@ public class SchedulerTests : IClassFixture<ApiFixture>
         Assert.Equal(0, refused.PageLoaded);
         Assert.Equal(0, Stored("W0"));
         api.Restart("Api#2026");
+
+        // A later page refused again and again ends at the retry limit (getdata_retries 2)
+        var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add("http://127.0.0.1:18082/");
+        listener.Start();
+        int deniedPages = 0;
+        ThreadPool.QueueUserWorkItem(_ =>
+        {
+            while (listener.IsListening)
+                try
+                {
+                    var context = listener.GetContext();
+                    bool later = context.Request.Url.Query.Contains("Page=2");
+                    if (later) deniedPages++;
+                    context.Response.StatusCode = later ? 401 : 200;
+                    context.Response.ContentType = "application/json";
+                    byte[] body = Encoding.UTF8.GetBytes(later ? "{\"message\":\"Authorization has been denied for this request.\"}" : "{\"items\":[],\"nextPageLink\":\"/api/guia/cambios?Page=2\"}");
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+                catch (Exception) { }
+        });
+        ProgramTests.SetSetting("fasecolda_sched_urldomain", "http://127.0.0.1:18082");
+        Service service = new Service();
+        FasecoldaInfo denied = Info("TODAY", service);
+        ProgramTests.SetSetting("fasecolda_sched_urldomain", "http://127.0.0.1:" + ApiFixture.Port);
+        bool ended = Task.Run(() => denied.ProcessData()).Wait(20000);
+        typeof(Service).GetProperty("KeepRunning").SetValue(service, false);
+        listener.Close();
+        Assert.True(ended);
+        Assert.Equal(4, deniedPages);
     }
 }

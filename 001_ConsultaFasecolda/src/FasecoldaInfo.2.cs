@@ -32,9 +32,8 @@ namespace ConsultaFasecolda
                 Int64 accum = 0;
                 foreach (Int64 ms in times)
                     accum += ms;
-                // This divides by times.Count, so it throws DivideByZeroException when no timings
-                // have been recorded.
-                return accum / times.Count;
+                // With no timings recorded the average is 0.
+                return times.Count == 0 ? 0 : accum / times.Count;
             }
         }
         public Int32 PageLoaded { get; private set; }
@@ -42,7 +41,7 @@ namespace ConsultaFasecolda
         public void ProcessOnOsiris(String row_group, Boolean clear_before)
         {
             // años
-            Int32 year_actual = DateTime.UtcNow.Year; // año actual
+            Int32 year_actual = Configurations.getLocalDate(DateTime.UtcNow).Year; // año actual
             Int32 year_plus_1 = year_actual + 1; // siguiente año
 
             MainController.WriteLog(
@@ -119,8 +118,8 @@ namespace ConsultaFasecolda
                     });
                 try
                 {
-                    // Failures while clearing are logged but processing continues. Records are
-                    // then upserted into whatever table state is left.
+                    // Failures while clearing are logged and processing continues: records are
+                    // then upserted into whatever table state is left, marked as a partial load.
                     RecreateTable(db);
                 }
                 catch (Exception ex)
@@ -135,6 +134,7 @@ namespace ConsultaFasecolda
                             , { "exception", ex.Message }
                         }
                     );
+                    clear_before = false;
                 }
             }
 
@@ -324,7 +324,7 @@ namespace ConsultaFasecolda
         /// When use_droptable is set, the table is dropped and recreated from OsirisRecord's field
         /// definitions. A failed DROP is logged and the CREATE is still attempted, and a CREATE
         /// failure propagates to the caller. Otherwise only the rows are deleted and the structure
-        /// is kept.
+        /// is kept; a failed DELETE is logged and propagates too.
         /// </summary>
         private void RecreateTable(DBOracle dbOracle)
         {
@@ -389,6 +389,7 @@ namespace ConsultaFasecolda
                         {
                             { "exception", ex.Message }
                         });
+                    throw;
                 }
             }
         }

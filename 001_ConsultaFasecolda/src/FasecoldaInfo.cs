@@ -261,9 +261,9 @@ namespace ConsultaFasecolda
                         }
                         // The retry counter only grows while the same URL is requested again;
                         // moving on to a new page URL resets it to zero. last_nextpage holds the
-                        // previous URL so a repeated request can be detected.
+                        // URL of the previous request so a repeated request can be detected.
                         retries = last_nextpage == url ? retries + 1 : 0;
-                        if (string.IsNullOrEmpty(last_nextpage)) last_nextpage = url;
+                        last_nextpage = url;
 
                         JObject response = null;
                         if (MainController.DebugMode)

@@ -60,12 +60,14 @@ namespace ConsultaFasecolda
 				{
 					// An error status still carries a body; when it is JSON it is parsed like a
 					// success so GetToken can log its error fields. Without a response or with
-					// another content type the original exception is rethrown.
-					using (var response = (HttpWebResponse)e.Response)
+					// another content type the original exception is rethrown, its response
+					// still open for GetToken to read the status.
+					var response = (HttpWebResponse)e.Response;
+					var contentType = response?.Headers[HttpResponseHeader.ContentType];
+					if (contentType == null || !contentType.Contains("application/json"))
+						throw;
+					using (response)
 					{
-						var contentType = response?.Headers[HttpResponseHeader.ContentType];
-						if (contentType == null || !contentType.Contains("application/json"))
-							throw;
 						using (var reader = new StreamReader(response.GetResponseStream()))
 						{
 							json = reader.ReadToEnd();

@@ -49,9 +49,8 @@ namespace ConsultaFasecolda
                case '-':
                case '/':
                   {
-                     // The outer switch accepts '/' but only the '-' forms match here, so "/c" and
-                     // similar switches fall through and are ignored.
-                     switch (param.ToLower())
+                     // The outer switch accepts '/' too, so "/c" is read as "-c".
+                     switch ("-" + param.Substring(1).ToLower())
                      {
                         case "-c":
                            IsConsole = true;

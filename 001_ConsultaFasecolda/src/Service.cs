@@ -103,9 +103,10 @@ namespace ConsultaFasecolda
       {
          base.OnShutdown();
          MainController.WriteLog("OnShutdown", "Apagado de sistema operativo recibido");
-         // Only the flag is cleared; the loop exits at its next check, after the current wait or
-         // schedule pass finishes.
+         // The flag is cleared and the gate opened, so a paused worker wakes too; the loop exits
+         // at its next check, after the current wait or schedule pass finishes.
          KeepRunning = false;
+         control_execution.Set();
       }
 
       protected override void OnStop()
@@ -113,6 +114,7 @@ namespace ConsultaFasecolda
          base.OnStop();
          MainController.WriteLog("OnStop", "Deteniendo servicio");
          KeepRunning = false;
+         control_execution.Set();
       }
 
       private void Execute()
