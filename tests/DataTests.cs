@@ -51,9 +51,11 @@ public class DataTests
         Assert.True(EngineInfo.TextSize() > 0);
         Assert.False(string.IsNullOrEmpty(EngineInfo.ServerName()));
         Assert.False(string.IsNullOrEmpty(EngineInfo.ServiceName()));
-        Assert.Equal(new[] { "a", "b" }, AppEngine.DAOEngine.DBConnection.GetArray<string>("SELECT 'a' UNION ALL SELECT 'b'"));
+        Assert.Equal(new[] { "a", null }, AppEngine.DAOEngine.DBConnection.GetArray<string>("SELECT 'a' UNION ALL SELECT NULL"));
         using (var reader = SQLOperations.GetReader("SELECT 7 AS Seven"))
         {
+            // A query while the reader is open leaves the reader alone
+            Assert.Equal(1, (int)SQLOperations.GetUniqueValue("SELECT 1"));
             Assert.True(reader.Read());
             Assert.Equal(7, reader.GetInt32(0));
         }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using AppEngine.Data;
 using AppEngine.Data.Dao.dbengine;
@@ -135,7 +137,18 @@ public class GalterexTests
         Assert.StartsWith("INSERT INTO FasecoldaCambiosGuia(FasecoldaCambiosGuia._RowGroup,", log.GetInsertQuery(saved[0], TableFasecoldaCambiosGuia.Fields._ID));
         Assert.Contains("'C''0'", log.GetInsertQuery(saved[0], TableFasecoldaCambiosGuia.Fields._ID));
         Assert.EndsWith("WHERE FasecoldaCambiosGuia._ID = " + saved[0]._ID + ";", log.GetUpdateQuery(saved[0], TableFasecoldaCambiosGuia.Fields._ID));
+        // The update query runs, with every field named and its date in the SQL format whatever the culture
+        saved[0]._Field_codigo = "C'x";
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("es-CO");
+        string update;
+        try { update = log.GetUpdateQuery(saved[0], TableFasecoldaCambiosGuia.Fields._ID); }
+        finally { CultureInfo.CurrentCulture = culture; }
+        Assert.Contains("._DCreated = '" + saved[0]._DCreated.ToString("yyyyMMdd HH:mm:ss", CultureInfo.InvariantCulture) + "'", update);
+        SQLOperations.ExeCommand(update);
+        Assert.Equal("C'x", new TableFasecoldaCambiosGuia(saved[0]._ID)._Field_codigo);
         Assert.Equal(saved[0], new TFasecoldaCambiosGuia { _ID = saved[0]._ID });
+        Assert.Single(new HashSet<TFasecoldaCambiosGuia> { saved[0], new TFasecoldaCambiosGuia { _ID = saved[0]._ID } });
         Assert.NotEqual(saved[0], saved[1]);
     }
 }

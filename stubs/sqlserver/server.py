@@ -226,6 +226,7 @@ CODE_RULES = [
 def translate(stmt, spid):
     """One statement's segments to SQLite text; returns (sql, kind)."""
     out = []
+    update = re.match(r"(?is)^\s*UPDATE\s+(\w+)\s", stmt[0][1]) if stmt[0][0] == "code" else None
     for idx, (kind, text) in enumerate(stmt):
         if kind == "code":
             nxt = stmt[idx + 1][0] if idx + 1 < len(stmt) else None
@@ -233,6 +234,8 @@ def translate(stmt, spid):
                 if rx.pattern == r"\bN$" and nxt != "str":
                     continue
                 text = rx.sub(rep, text)
+            if update:  # SQLite takes no table prefix on the columns of an UPDATE
+                text = re.sub(r"(?i)\b%s\.(?=\w)" % re.escape(update.group(1)), "", text)
             text = re.sub(r"@@(\w+)", lambda m: server_variable(m.group(1), spid), text)
         out.append(text)
     sql = "".join(out).strip()

@@ -34,7 +34,7 @@ namespace AppEngine.DAOEngine
 
                 int i = 0;
                 for(; i < RecordCount; i++) { 
-                    _Vector[i] = (T)oTable.Rows[i][0];
+                    _Vector[i] = oTable.Rows[i][0] is DBNull ? default(T) : (T)oTable.Rows[i][0];
                 }
             }
 

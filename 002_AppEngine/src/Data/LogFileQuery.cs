@@ -104,11 +104,12 @@ namespace AppEngine.Data
             {
                 if (item == type)
                 {
-                    string value = "" + Register.GetValue(Field);
-                    return aux.Clear().Append("'").Append(value.Replace("'", "''")).Append("'").ToString();
+                    object field_value = Register.GetValue(Field);
+                    string value = field_value is DateTime ? ((DateTime)field_value).ToString(TableBase.setDateTimeFormat, System.Globalization.CultureInfo.InvariantCulture) : "" + field_value;
+                    return "'" + value.Replace("'", "''") + "'";
                 }
             }
-            return Register.GetValue(Field).ToString();
+            return Register.GetValue(Field)?.ToString() ?? "NULL";
         }
     }
 }

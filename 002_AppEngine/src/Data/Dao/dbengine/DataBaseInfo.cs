@@ -160,7 +160,7 @@ namespace AppEngine.Data.Dao.dbengine
                     return;
 
                 // Comprobacion de cambios
-                DateTime modify = (DateTime)SQLOperations.GetUniqueValue("SELECT modify_date FROM SYS.tables WHERE name LIKE '" + TableName.Replace("'", "''") + "'");
+                DateTime modify = (DateTime)SQLOperations.GetUniqueValue("SELECT modify_date FROM SYS.tables WHERE name = '" + TableName.Replace("'", "''") + "'");
                 // The hash depends only on the last-change date formatted to the second.
                 // Check_tables_Elapsed compares it using the same format.
                 hash = Lib.Crypto.GetMD5(modify.ToString("yyyyMMMdd_HHmmss"));

@@ -61,7 +61,7 @@ namespace AppEngine.Data.Dao.dbengine
 
             public int CurrentIndex;
 
-            private static Dictionary<string, DateTime> blacklist = new Dictionary<string, DateTime>();
+            private static ConcurrentDictionary<string, DateTime> blacklist = new ConcurrentDictionary<string, DateTime>();
 
             public long CurrentElapse()
             {
@@ -75,9 +75,12 @@ namespace AppEngine.Data.Dao.dbengine
                     return;
                 }
 
-                if (connection != null && SQLOperations.last_check_for_elapse.ContainsKey(connection.ClientConnectionId))
+                lock (SQLOperations._lock)
                 {
-                    SQLOperations.last_check_for_elapse.Remove(connection.ClientConnectionId);
+                    if (connection != null && SQLOperations.last_check_for_elapse.ContainsKey(connection.ClientConnectionId))
+                    {
+                        SQLOperations.last_check_for_elapse.Remove(connection.ClientConnectionId);
+                    }
                 }
 
                 if (connection != null) connection.Dispose();
@@ -364,7 +367,7 @@ namespace AppEngine.Data.Dao.dbengine
 
             if (!StringConnection.Contains("Password"))
             {
-                StringConnection += GetPwd();
+                StringConnection += (StringConnection.TrimEnd().EndsWith(";") ? "" : ";") + GetPwd();
             }
             else if (ShowRecommendations)
             {
@@ -547,9 +550,9 @@ namespace AppEngine.Data.Dao.dbengine
                     }
                 }
 
-                if (closed > 0 && CurrentCountConnections > 1)
+                if (closed > 0 && CurrentCountConnections > 0)
                 {
-                    for (int j = 1; j < CurrentCountConnections; j++)
+                    for (int j = 0; j < CurrentCountConnections; j++)
                     {
                         Connections[j].CurrentIndex = j;
                     }
@@ -586,7 +589,7 @@ namespace AppEngine.Data.Dao.dbengine
 
                 Log.RegisterEvent("Solicitando nueva conexión a la base de datos", Log.RegisterEventType.Normal, "Intento: [" + reconnect + "]");
 
-                if (CurrentCountConnections > MAX_CONNECTIONS)
+                if (CurrentCountConnections >= MAX_CONNECTIONS)
                 {
                     Log.RegisterEvent(string.Format("Máximo de conexiones alcanzado {0}/{1}", CurrentCountConnections, MAX_CONNECTIONS));
                     return;
@@ -735,10 +738,11 @@ namespace AppEngine.Data.Dao.dbengine
 
                             if (increase % 5 == 0 && reset <= 3)
                             {
-                                i = 0;
+                                // The loop's i++ brings the scan back to index 0
+                                i = -1;
                                 increase = 1;
                                 reset++;
-                                Log.RegisterEvent(string.Format("Esperando 50ms para verificar conexión disponible desde índice 0. CurrentIndex: {0}. ConnectCount: {1}. ResetCount: {2}. Connections.Count: {3}", i, increase, reset, Connections.Count));
+                                Log.RegisterEvent(string.Format("Esperando 50ms para verificar conexión disponible desde índice 0. CurrentIndex: {0}. ConnectCount: {1}. ResetCount: {2}. Connections.Count: {3}", i + 1, increase, reset, Connections.Count));
                                 Thread.Sleep(50);
                             }
 
@@ -1073,7 +1077,13 @@ namespace AppEngine.Data.Dao.dbengine
                         cmd.CommandType = CommandType.Text;
                         try
                         {
-                            return cmd.ExecuteReader();
+                            // The reader takes the connection along and closes it when it is
+                            // closed; the pool's entry opens a new one, so no other query runs
+                            // on a connection whose reader is still open.
+                            SqlDataReader reader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
+                            connection.connection = null;
+                            connection.CloseConnection();
+                            return reader;
                         }
                         catch (SqlException ex1)
                         {

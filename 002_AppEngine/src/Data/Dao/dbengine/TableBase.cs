@@ -208,11 +208,11 @@ namespace AppEngine.Data.Dao.dbengine
         }
 
         /// <summary>
-        /// Keeps reference-based hashing, so two records equal by key can hash differently.
+        /// Hashes by the key (element 0) as text, so two records equal by key hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return this.GetThisAsArray()[0]?.ToString().GetHashCode() ?? 0;
         }
 
         public override bool Equals(object obj)
