@@ -226,13 +226,17 @@ public class SchedulerTests : IClassFixture<ApiFixture>
         Assert.Equal(1, blocks.PageLoaded);
         Assert.Equal(1, Stored("E1"));
 
-        // A password the API refuses stores nothing
+        // A password the API refuses stores nothing, and a clearing schedule leaves Oracle as it was
+        ProgramTests.RunMain("-pc", ProgramTests.StoreGuides(500, 2, false));
         api.Restart("otra");
         api.Items("W", 0);
-        FasecoldaInfo refused = Info("TODAY");
+        Service running = new Service();
+        typeof(Service).GetProperty("KeepRunning").SetValue(running, true);
+        FasecoldaInfo refused = new FasecoldaInfo(new TFasecoldaSchedule { _ID = 1, _ParameterInfo = "TODAY", _ClearData = true }, running);
         refused.ProcessData();
         Assert.Equal(0, refused.PageLoaded);
         Assert.Equal(0, Stored("W0"));
+        Assert.Equal(2, Convert.ToInt32(ProgramTests.Oracle("SELECT COUNT(*) FROM FASECOLDA_GUIA").Rows[0][0]));
         api.Restart("Api#2026");
 
         // A later page refused again and again ends at the retry limit (getdata_retries 2)

@@ -442,8 +442,8 @@ namespace ConsultaFasecolda
             {
                 // Runs on normal completion, on stop, when the retry limit is reached and after
                 // errors. Whatever pages were already stored under this group are handled even if
-                // the run is cut short.
-                this.ProcessOnOsiris(group, this.schedule._ClearData);
+                // the run is cut short; Oracle is cleared only when a page was loaded.
+                this.ProcessOnOsiris(group, this.schedule._ClearData && this.PageLoaded > 0);
             }
         }
 
