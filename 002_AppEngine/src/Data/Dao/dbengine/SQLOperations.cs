@@ -1081,6 +1081,7 @@ namespace AppEngine.Data.Dao.dbengine
                             // closed; the pool's entry opens a new one, so no other query runs
                             // on a connection whose reader is still open.
                             SqlDataReader reader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
+                            lock (_lock) last_check_for_elapse.Remove(connection.connection.ClientConnectionId);
                             connection.connection = null;
                             connection.CloseConnection();
                             return reader;
