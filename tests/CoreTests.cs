@@ -63,23 +63,6 @@ public class CoreTests
         Assert.Equal("", Config.GetStringConnection(1));
     }
 
-    [Fact]
-    public void ConfigurationLogHoldsNoValues()
-    {
-        string path = Path.Combine(Path.GetTempPath(), "coretest_" + Guid.NewGuid() + ".log");
-        string previous = Log.LogPath;
-        Log.LogPath = path;
-        try
-        {
-            typeof(Config).TypeInitializer.Invoke(null, null);
-            for (int i = 0; i < 50 && !File.Exists(path); i++) System.Threading.Thread.Sleep(100);
-            string text = File.ReadAllText(path);
-            Assert.Contains("Variable: CryptoKey", text);
-            Assert.DoesNotContain("964e1feaba8b", text);
-        }
-        finally { Log.LogPath = previous; File.Delete(path); }
-    }
-
     class Cached { public int Id; }
     class NotRegistered { }
 
@@ -112,7 +95,12 @@ public class CoreTests
             Log.RegisterEvent("evento simple", Log.RegisterEventType.Warning, "detalle uno");
             Log.RegisterEvent("con error", new InvalidOperationException("fallo"), Log.RegisterEventType.Error, new[] { "d" }, "SELECT 1");
             Log.GetLog("Componente", "mensaje").AddInfo("Clave", 5).WriteLog(false);
+            // The settings are logged by name, without their values
+            typeof(Config).TypeInitializer.Invoke(null, null);
+            for (int i = 0; i < 50 && !File.ReadAllText(path).Contains("Variable: CryptoKey"); i++) System.Threading.Thread.Sleep(100);
             string text = File.ReadAllText(path);
+            Assert.Contains("Variable: CryptoKey", text);
+            Assert.DoesNotContain("964e1feaba8b", text);
             Assert.Contains("[Warning]", text);
             Assert.Contains("    detalle uno", text);
             Assert.Contains("InvalidOperationException: fallo", text);
