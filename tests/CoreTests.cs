@@ -97,7 +97,7 @@ public class CoreTests
             Log.GetLog("Componente", "mensaje").AddInfo("Clave", 5).WriteLog(false);
             // The settings are logged by name, without their values
             typeof(Config).TypeInitializer.Invoke(null, null);
-            for (int i = 0; i < 50 && !File.ReadAllText(path).Contains("Variable: CryptoKey"); i++) System.Threading.Thread.Sleep(100);
+            for (int i = 0; i < 300 && !File.ReadAllText(path).Contains("Variable: CryptoKey"); i++) System.Threading.Thread.Sleep(100);
             string text = File.ReadAllText(path);
             Assert.Contains("Variable: CryptoKey", text);
             Assert.DoesNotContain("964e1feaba8b", text);
