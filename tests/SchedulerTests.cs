@@ -88,11 +88,11 @@ public class SchedulerTests : IClassFixture<ApiFixture>
         return s;
     }
 
-    static FasecoldaInfo Info(string parameter, Service service = null)
+    static FasecoldaInfo Info(string parameter, Service service = null, bool clear = false)
     {
         service = service ?? new Service();
         typeof(Service).GetProperty("KeepRunning").SetValue(service, true);
-        return new FasecoldaInfo(new TFasecoldaSchedule { _ID = 1, _ParameterInfo = parameter }, service);
+        return new FasecoldaInfo(new TFasecoldaSchedule { _ID = 1, _ParameterInfo = parameter, _ClearData = clear }, service);
     }
 
     static object Private(object o, string name) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
@@ -230,9 +230,7 @@ public class SchedulerTests : IClassFixture<ApiFixture>
         ProgramTests.RunMain("-pc", ProgramTests.StoreGuides(500, 2, false));
         api.Restart("otra");
         api.Items("W", 0);
-        Service running = new Service();
-        typeof(Service).GetProperty("KeepRunning").SetValue(running, true);
-        FasecoldaInfo refused = new FasecoldaInfo(new TFasecoldaSchedule { _ID = 1, _ParameterInfo = "TODAY", _ClearData = true }, running);
+        FasecoldaInfo refused = Info("TODAY", clear: true);
         refused.ProcessData();
         Assert.Equal(0, refused.PageLoaded);
         Assert.Equal(0, Stored("W0"));
