@@ -152,7 +152,9 @@ public class SchedulerTests : IClassFixture<ApiFixture>
         TestService service = new TestService();
         Assert.True(service.CanPauseAndContinue && service.CanShutdown);
         service.StartExecution();
+        Thread.Sleep(500); // the pause lands while the worker waits out its tick
         service.Pause();
+        Thread.Sleep(2000); // a pass already under way when the pause lands still ends
         TFasecoldaSchedule schedule = DueSchedule("TODAY");
         Thread.Sleep(3000);
         Assert.Throws<AppEngine.AppException.DBNotFoundException>(() => new TFasecoldaScheduleLastExecution(schedule));

@@ -94,9 +94,14 @@ namespace ConsultaFasecolda
       protected override void OnPause()
       {
          base.OnPause();
-         PauseExecution = true;
-         MainController.WriteLog("OnPause", "Pausando servicio");
-         control_execution.Reset();
+         // The flag and the gate change together with the worker's check-and-set below, so a pause
+         // that lands as its timed wait ends still closes the gate.
+         lock (control_execution)
+         {
+            PauseExecution = true;
+            MainController.WriteLog("OnPause", "Pausando servicio");
+            control_execution.Reset();
+         }
       }
 
       protected override void OnShutdown()
@@ -130,7 +135,7 @@ namespace ConsultaFasecolda
                // exact minute can be missed.
                control_execution.Reset();
                control_execution.WaitOne(MainController.IsConsole ? 10000 : 1000);             // In milliseconds
-               if (!PauseExecution) control_execution.Set();
+               lock (control_execution) if (!PauseExecution) control_execution.Set();
             }
             if (PauseExecution) ReleaseResources();
             // Pausa detenida por evento de servicio de windows
